@@ -201,6 +201,7 @@ namespace CrimperUpdate.ViewModels
                                                           return;
                                                       }
 
+                                                      ShowErrorMessage(args.Error);
                                                       IsDownloading = false;
                                                       if (Completed)
                                                       {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CrimperUpdate
+{
+    public partial class App : Application
+    {
+    }
+}
