@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Windows;
 using CrimperUpdate.ViewModels;
@@ -12,7 +13,7 @@ namespace CrimperUpdate
         {
             InitializeComponent();
             // Parsed as DownloadViewModel parses the versions in the server's exe names.
-            mViewModel.Version = float.Parse(Assembly.GetExecutingAssembly().GetName().Version.ToString(2));
+            mViewModel.Version = float.Parse(Assembly.GetExecutingAssembly().GetName().Version.ToString(2), CultureInfo.InvariantCulture);
             DataContext = mViewModel;
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -309,6 +310,11 @@ namespace CrimperUpdate.ViewModels
                     pathToSearch = Path.Combine(path, folder.Name.Substring(0, folder.Name.IndexOf("\\")));
                 }
 
+                if(!Directory.Exists(pathToSearch))
+                {
+                    continue;
+                }
+
                 string[] allFilesOnUsb = Directory.GetFiles(pathToSearch, "*.*", SearchOption.AllDirectories);
                 foreach(string file in allFilesOnUsb)
                 {
@@ -423,7 +429,7 @@ namespace CrimperUpdate.ViewModels
                 for (int j = 0; j < appsFolder.Files.Count; j++)
                 {
                     var appFolder = appsFolder.Files[j] as Folder;
-                    if (appFolder.Files.Count == 0)
+                    if (appFolder == null || appFolder.Files.Count == 0)
                     {
                         appsFolder.Files.RemoveAt(j);
                         j--;
@@ -522,7 +528,7 @@ namespace CrimperUpdate.ViewModels
             Match match = Regex.Match(exeFileName, BrandInfo.BrandName + "CrimperUpdate_v(.+)\\.exe");
             if(match.Success)
             {
-                return float.Parse(match.Groups[1].Value);
+                return float.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
             }
 
             return 0;
@@ -614,6 +620,10 @@ namespace CrimperUpdate.ViewModels
             else if (ex is FtpDownloadFailedException)
             {
                 MessageBox.Show(Application.Current.MainWindow, "Failed to download one or more files from the ftp server.\n\n" + ex.Message, "Failed to download files", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            else
+            {
+                MessageBox.Show(Application.Current.MainWindow, "Failed to update the USB drive.\n\n" + ex.Message, "Failed to update", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             
         }
