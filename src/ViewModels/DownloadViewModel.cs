@@ -35,10 +35,7 @@ namespace CrimperUpdate.ViewModels
         public void RefreshDrives()
         {
             AvailableRemovableDrives.Clear();
-            var drives = DriveInfo.GetDrives().Where(s => new
-                {
-                    DriveType = s.DriveType
-                }.DriveType == DriveType.Removable);
+            var drives = DriveInfo.GetDrives().Where(s => s.DriveType == DriveType.Removable);
             foreach (DriveInfo driveInfo in drives)
             {
                 AvailableRemovableDrives.Add(driveInfo);
