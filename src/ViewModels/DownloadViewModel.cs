@@ -242,14 +242,14 @@ namespace CrimperUpdate.ViewModels
 
         private void MClientOnFtpDownloadProgressChanged(object sender, FtpDownloadProgressChangedEventArgs ftpDownloadProgressChangedEventArgs)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 mTotalBytesReceived += ftpDownloadProgressChangedEventArgs.BytesReceivedSinceLastProgressUpdate;
                 DownloadPercentage = (100f / mTotalBytesToReceive) * mTotalBytesReceived;
 
                 StatusText = String.Format("Speed: {0}/s", GetFormattedSpeed());
                 RaiseDownloadProgressChangedEvent();
-            }));
+            });
         }
 
         private void RaiseDownloadProgressChangedEvent()
@@ -458,29 +458,29 @@ namespace CrimperUpdate.ViewModels
             }
             catch (Exception ex)
             {
-                Application.Current.Dispatcher.Invoke((Action) (() => ShowErrorMessage(ex)));
+                Application.Current.Dispatcher.Invoke(() => ShowErrorMessage(ex));
                 return;
             }
 			
-			Application.Current.Dispatcher.Invoke((Action)(() =>
+			Application.Current.Dispatcher.Invoke(() =>
 			{
 
 				IsProgressIndeterminate = false;		
 				
 
-			}));
+			});
 			try
 			{
 				string drive = SelectedRemovableDrive.RootDirectory.FullName;
 				
 				SynchronizeFiles(FilesOnFtp, drive);					
 				Completed = true;
-				Application.Current.Dispatcher.Invoke((Action) (RaiseDownloadCompleteEvent));                
+				Application.Current.Dispatcher.Invoke(RaiseDownloadCompleteEvent);                
                 
 			}
 			catch (Exception ex)
 			{
-				Application.Current.Dispatcher.Invoke((Action) (() => ShowErrorMessage(ex)));                
+				Application.Current.Dispatcher.Invoke(() => ShowErrorMessage(ex));                
 			}
         
         }
