@@ -409,8 +409,7 @@ namespace CrimperUpdate.ViewModels
 
                     foreach (var folder in updateFoldersToDownload)
                     {
-                        Folder crimperMenuFolder = GetDirectoryListing(folder);
-                        FilesOnFtp.Files.Add(crimperMenuFolder);
+                        FilesOnFtp.Files.Add(GetDirectoryListing(folder));
                     }
                 }
 
@@ -648,14 +647,12 @@ namespace CrimperUpdate.ViewModels
                                     Name = directory
                                 };
 
-            foreach (string item in items)
+            foreach (string name in items)
             {
-                if (item.Trim().ToLower().StartsWith("total"))
+                if (name.Trim().ToLower().StartsWith("total"))
 				{
                     continue;
 				}
-
-                string name = item;
 
                 if (name.Equals(".") || name.Equals(".."))
                 {
